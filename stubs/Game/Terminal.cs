@@ -75,6 +75,7 @@ public static class TerminalScene
 	{
 		var rect = (RectTransform)new GameObject(name, types.Prepend(typeof(RectTransform)).ToArray()).transform;
 		rect.SetParent(parent, false);
+		rect.gameObject.layer = 5;
 		rect.sizeDelta = new Vector2(width, height);
 		return rect;
 	}

@@ -69,7 +69,7 @@ namespace Unity.Netcode
 	public struct FastBufferReader : IDisposable
 	{
 		private readonly BinaryReader reader;
-		internal FastBufferReader(byte[] data) => reader = new BinaryReader(new MemoryStream(data));
+		public FastBufferReader(byte[] data) => reader = new BinaryReader(new MemoryStream(data));
 		public void ReadValueSafe(out bool value) => value = reader.ReadBoolean();
 		public void ReadValueSafe(out byte value) => value = reader.ReadByte();
 		public void ReadValueSafe(out int value) => value = reader.ReadInt32();
