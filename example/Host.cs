@@ -3,9 +3,11 @@ using System.Linq;
 using System.Reflection;
 using BepInEx;
 using HarmonyLib;
+using TMPro;
 using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.Rendering;
+using UnityEngine.UI;
 
 namespace TerminalTypingMirrorLocal.Example;
 
@@ -87,8 +89,16 @@ public static class Host
         Show($"{word.ToUpperInvariant()}\n\nThe {word} page.\n\n>");
     }
 
+    // As the game shows its radar view or a node's picture on the terminal; null hides it.
+    public static void ShowPicture(Texture texture)
+    {
+        Terminal.terminalImage.texture = texture;
+        Terminal.terminalImage.enabled = texture != null;
+    }
+
     public static void Close()
     {
+        ShowPicture(null);
         Terminal.terminalInUse = false;
         Canvas.gameObject.SetActive(false);
     }
@@ -98,6 +108,15 @@ public static class Host
         Terminal.screenText.text = pageText = page;
         Terminal.screenText.caretPosition = page.Length;
         Terminal.textAdded = 0;
+    }
+
+    public static Canvas RemoteCopy => Resources.FindObjectsOfTypeAll<Canvas>().FirstOrDefault(canvas => canvas.name == "Terminal remote page");
+
+    // The text and the picture that the copy of the canvas shows for another player's page.
+    public static (string Text, string Picture) Remote()
+    {
+        var image = RemoteCopy.GetComponentsInChildren<RawImage>(true)[0];
+        return (RemoteCopy.GetComponentsInChildren<TMP_InputField>(true)[0].text, image.enabled ? image.texture.name : "none");
     }
 
     internal static TerminalPage Read(byte[] message) => PageSync.Read(new FastBufferReader(message));

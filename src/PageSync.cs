@@ -12,6 +12,8 @@ internal static class PageSync
 {
     internal const string MessageName = "TerminalTypingMirrorLocal.Page";
 
+    private static MonitorDisplay display;
+
     internal static void Send(TerminalPage page)
     {
         var network = NetworkManager.Singleton;
@@ -28,6 +30,35 @@ internal static class PageSync
 
         using var writer = Write(page);
         network.CustomMessagingManager.SendNamedMessage(MessageName, NetworkManager.ServerClientId, writer);
+    }
+
+    /// <summary>
+    /// Called when the display mounts: pages that other players send reach its ShowRemote.
+    /// </summary>
+    internal static void Listen(MonitorDisplay mounted)
+    {
+        display = mounted;
+        var network = NetworkManager.Singleton;
+        if (network != null && network.IsListening)
+        {
+            network.CustomMessagingManager.RegisterNamedMessageHandler(MessageName, Receive);
+        }
+    }
+
+    private static void Receive(ulong sender, FastBufferReader reader)
+    {
+        var page = Read(reader);
+        var network = NetworkManager.Singleton;
+        // The server first passes the page on to the other clients.
+        if (network.IsServer)
+        {
+            SendToClients(network, page, sender);
+        }
+
+        if (display != null)
+        {
+            display.ShowRemote(page);
+        }
     }
 
     // To every connected client but the server itself and the one the page came from.

@@ -31,7 +31,7 @@ internal static class TerminalPatch
                 var glass = GlassMesh.Create(monitor.sharedMesh, monitor.transform, viewport, (RectTransform)screen);
                 if (glass != null)
                 {
-                    MonitorDisplay.Mount(__instance, canvas, monitor.transform, (RectTransform)screen, glass, monitor.GetComponent<MeshRenderer>().sharedMaterial);
+                    PageSync.Listen(MonitorDisplay.Mount(__instance, canvas, monitor.transform, (RectTransform)screen, glass, monitor.GetComponent<MeshRenderer>().sharedMaterial));
                     return;
                 }
             }
