@@ -23,7 +23,7 @@ public static class Host
     public static NetworkManager Network;
     // When each message in Network.CustomMessagingManager.Sent was sent.
     public static readonly List<float> SentAt = new List<float>();
-    private static readonly List<Camera> rendered = new List<Camera>();
+    private static int renders;
     private static string pageText = "";
 
     public static Canvas Canvas => Terminal.screenText.GetComponentInParent<Canvas>(true);
@@ -35,6 +35,7 @@ public static class Host
     public static void Start(string configFolder)
     {
         Engine.Reset();
+        // Patches from an earlier start in this process go, as with a new process.
         new Harmony(Plugin.Id).UnpatchAll(Plugin.Id);
         SentAt.Clear();
         Paths.ConfigPath = configFolder;
@@ -48,7 +49,7 @@ public static class Host
             new GameObject("BepInEx_Manager").AddComponent(type);
         }
 
-        RenderPipelineManager.endCameraRendering += (_, camera) => rendered.Add(camera);
+        RenderPipelineManager.endCameraRendering += (_, _) => renders++;
         Terminal = TerminalScene.Build();
     }
 
@@ -58,9 +59,9 @@ public static class Host
         var frames = 0;
         for (var end = Time.unscaledTime + seconds - FrameTime / 2; Time.unscaledTime < end;)
         {
-            rendered.Clear();
+            renders = 0;
             Engine.Step(FrameTime);
-            frames += rendered.Count > 0 ? 1 : 0;
+            frames += renders > 0 ? 1 : 0;
             while (SentAt.Count < Network.CustomMessagingManager.Sent.Count) SentAt.Add(Time.unscaledTime);
         }
 

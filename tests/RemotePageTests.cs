@@ -71,10 +71,11 @@ public class RemotePageTests
     public void AnOpenLocalPageWins()
     {
         Host.Open();
-        Host.Run(0.1f);
+        Host.Run(0.6f);
         Receive("remote");
-        Host.Run(0.2f);
 
+        // Neither the remote page nor a new warm-up of the unchanged local page renders.
+        Assert.Equal(0, Host.Run(0.2f));
         Assert.NotEqual("remote", Host.Remote().Text);
     }
 

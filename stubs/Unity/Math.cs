@@ -11,11 +11,8 @@ namespace UnityEngine
 		public static Vector2 one => new Vector2(1, 1);
 		public static Vector2 Min(Vector2 a, Vector2 b) => new Vector2(System.Math.Min(a.x, b.x), System.Math.Min(a.y, b.y));
 		public static Vector2 Max(Vector2 a, Vector2 b) => new Vector2(System.Math.Max(a.x, b.x), System.Math.Max(a.y, b.y));
-		public static Vector2 operator +(Vector2 a, Vector2 b) => new Vector2(a.x + b.x, a.y + b.y);
-		public static Vector2 operator -(Vector2 a, Vector2 b) => new Vector2(a.x - b.x, a.y - b.y);
 		public static implicit operator Vector2(Vector3 v) => new Vector2(v.x, v.y);
 		public static implicit operator Vector3(Vector2 v) => new Vector3(v.x, v.y, 0);
-		public override string ToString() => $"({x:0.###}, {y:0.###})";
 	}
 
 	public struct Vector3
@@ -35,10 +32,8 @@ namespace UnityEngine
 		public static Vector3 Cross(Vector3 a, Vector3 b) => new Vector3(Num.Vector3.Cross(a.N, b.N));
 		public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.N + b.N);
 		public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.N - b.N);
-		public static Vector3 operator -(Vector3 a) => new Vector3(-a.N);
 		public static Vector3 operator *(Vector3 a, float b) => new Vector3(a.N * b);
 		public static Vector3 operator /(Vector3 a, float b) => new Vector3(a.N / b);
-		public override string ToString() => $"({x:0.####}, {y:0.####}, {z:0.####})";
 	}
 
 	public struct Vector4

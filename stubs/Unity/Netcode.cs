@@ -66,7 +66,7 @@ namespace Unity.Netcode
 		public void Dispose() => writer.Dispose();
 	}
 
-	public struct FastBufferReader : IDisposable
+	public struct FastBufferReader
 	{
 		private readonly BinaryReader reader;
 		public FastBufferReader(byte[] data) => reader = new BinaryReader(new MemoryStream(data));
@@ -75,6 +75,5 @@ namespace Unity.Netcode
 		public void ReadValueSafe(out int value) => value = reader.ReadInt32();
 		public void ReadValueSafe(out float value) => value = reader.ReadSingle();
 		public void ReadValueSafe(out string value, bool oneByteChars = false) => value = reader.ReadString();
-		public void Dispose() => reader.Dispose();
 	}
 }
