@@ -228,8 +228,7 @@ namespace UnityEngine
 			Time.unscaledTime += deltaTime;
 			var running = Object.live.OfType<MonoBehaviour>().Where(b => b.isActiveAndEnabled).ToArray();
 			foreach (var behaviour in running) if (started.Add(behaviour)) Call(behaviour, "Start");
-			foreach (var behaviour in running) Call(behaviour, "Update");
-			foreach (var behaviour in running) if (behaviour != null) Call(behaviour, "LateUpdate");
+			foreach (var method in new[] { "Update", "LateUpdate" }) foreach (var behaviour in running) if (behaviour != null) Call(behaviour, method);
 			foreach (var camera in Object.live.OfType<Camera>().ToArray()) if (camera.isActiveAndEnabled) RenderPipelineManager.EndCameraRendering(camera);
 		}
 
