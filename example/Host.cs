@@ -116,8 +116,9 @@ public static class Host
     // The text and the picture that the copy of the canvas shows for another player's page.
     public static (string Text, string Picture) Remote()
     {
-        var image = RemoteCopy.GetComponentsInChildren<RawImage>(true)[0];
-        return (RemoteCopy.GetComponentsInChildren<TMP_InputField>(true)[0].text, image.enabled ? image.texture.name : "none");
+        var copy = RemoteCopy;
+        var image = copy.GetComponentsInChildren<RawImage>(true)[0];
+        return (copy.GetComponentsInChildren<TMP_InputField>(true)[0].text, image.enabled ? image.texture.name : "none");
     }
 
     internal static TerminalPage Read(byte[] message) => PageSync.Read(new FastBufferReader(message));
