@@ -19,8 +19,9 @@ var reported = 0;
 
 Host.Open();
 Run("Terminal opened", 0.6f);
-foreach (var word in args)
+for (var w = 0; w < args.Length; w++)
 {
+    var word = args[w];
     foreach (var key in word)
     {
         Host.Type(key);
@@ -28,7 +29,7 @@ foreach (var word in args)
     }
 
     Host.Submit();
-    if (word == args[^1])
+    if (w == args.Length - 1)
     {
         Host.ShowPicture(Host.Terminal.playerScreenTex);
     }
