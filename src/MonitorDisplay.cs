@@ -243,10 +243,11 @@ internal sealed class MonitorDisplay : MonoBehaviour
 
     private bool CreateRemoteCanvas()
     {
+        GameObject copy = null;
         try
         {
             // The copy sits 20 units below the already lowered stock canvas.
-            var copy = Instantiate(stock.gameObject, stock.transform.parent);
+            copy = Instantiate(stock.gameObject, stock.transform.parent);
             copy.name = "Terminal remote page";
             copy.transform.SetPositionAndRotation(stock.transform.position + Vector3.down * 20, stock.transform.rotation);
             // DestroyImmediate removes these parts before the later searches and Twin lookups in
@@ -322,6 +323,12 @@ internal sealed class MonitorDisplay : MonoBehaviour
         }
         catch (Exception exception)
         {
+            // A half-built copy would stay in the scene, and every later page builds another.
+            if (copy != null)
+            {
+                Destroy(copy);
+            }
+
             Debug.LogWarning("[Terminal Typing Mirror] Could not show another player's terminal page. " + exception.Message);
             return false;
         }

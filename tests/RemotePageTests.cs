@@ -68,6 +68,17 @@ public class RemotePageTests
     }
 
     [Fact]
+    public void ACopyThatCannotBeBuiltIsNotLeftInTheScene()
+    {
+        // The input field is no longer under the stock canvas, so the copy has no twin of it.
+        Host.Terminal.screenText.transform.SetParent(null, false);
+        Receive("abc");
+        Receive("abcd");
+
+        Assert.Null(Host.RemoteCopy);
+    }
+
+    [Fact]
     public void AnOpenLocalPageWins()
     {
         Host.Open();
