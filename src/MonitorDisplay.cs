@@ -448,7 +448,7 @@ internal sealed class MonitorDisplay : MonoBehaviour
             keyClock = 0;
         }
 
-        if (remoteDisplayed == null || remoteDisplayed.Length != remoteShown)
+        if (remoteDisplayed == null || remoteDisplayed.Length != remoteShown || !remoteTarget.StartsWith(remoteDisplayed, StringComparison.Ordinal))
         {
             remoteDisplayed = remoteTarget.Substring(0, remoteShown);
             remoteInput.SetTextWithoutNotify(remoteDisplayed);

@@ -59,7 +59,7 @@ public class RemotePageTests
         Host.Run(Host.FrameTime);
         Assert.Equal(("abcd", sounds + 1), (Host.Remote().Text, KeySounds));
 
-        foreach (var text in new[] { "abcd" + new string('x', 17), "other" })
+        foreach (var text in new[] { "abcd" + new string('x', 17), "other", "OTHER" })
         {
             Receive(text);
             Host.Run(Host.FrameTime);
