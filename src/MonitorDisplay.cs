@@ -214,6 +214,8 @@ internal sealed class MonitorDisplay : MonoBehaviour
             }
 
             remoteShown = text.Length;
+            // The shown text may no longer lead into the new one, even at the same length, so it is set again.
+            remoteDisplayed = null;
         }
 
         remoteTarget = text;
@@ -448,7 +450,7 @@ internal sealed class MonitorDisplay : MonoBehaviour
             keyClock = 0;
         }
 
-        if (remoteDisplayed == null || remoteDisplayed.Length != remoteShown || !remoteTarget.StartsWith(remoteDisplayed, StringComparison.Ordinal))
+        if (remoteDisplayed == null || remoteDisplayed.Length != remoteShown)
         {
             remoteDisplayed = remoteTarget.Substring(0, remoteShown);
             remoteInput.SetTextWithoutNotify(remoteDisplayed);
