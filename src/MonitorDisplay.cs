@@ -146,13 +146,13 @@ internal sealed class MonitorDisplay : MonoBehaviour
         renderer.sharedMaterial = material;
         renderer.shadowCastingMode = ShadowCastingMode.Off;
 
-        // The stock canvas is moved far below and put on layer 31. Its old layers are recorded so
-        // OnDestroy can restore each one.
+        // The stock canvas is moved far below and put on the capture layer. Its old layers are
+        // recorded so OnDestroy can restore each one.
         stock.transform.position += Vector3.down * 300;
         foreach (var transform in stock.GetComponentsInChildren<Transform>(true))
         {
             originalLayers.Add(transform.gameObject, transform.gameObject.layer);
-            transform.gameObject.layer = 31;
+            transform.gameObject.layer = PageSource.CaptureLayer;
         }
 
         local = new PageSource(stock, screen, terminal.screenText, terminal.screenText.GetComponentInParent<ScrollRect>(true), live);
