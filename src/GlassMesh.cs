@@ -48,7 +48,7 @@ internal static class GlassMesh
         var toScreen = screen.worldToLocalMatrix * monitor.localToWorldMatrix;
         var screenRect = screen.rect;
         var center = (Vector3)viewport.rect.center;
-        var halfSize = (Vector3)viewport.rect.size;
+        var size = viewport.rect.size;
         // Each glass vertex sits 0.0007 world units toward the viewer from the monitor surface,
         // expressed in monitor space.
         var lift = monitor.InverseTransformVector(viewport.forward * -0.0007f);
@@ -61,13 +61,12 @@ internal static class GlassMesh
                 mapped = glass.Count;
                 used.Add(index, mapped);
                 glass.Add(Position(index) + lift);
-                Vector2 uv = projected;
                 Vector2 visible = toScreen.MultiplyPoint3x4(Position(index));
                 // UV is the vertex's place in the screen rect: with xMin -50 and width 100, x = 0
                 // gives u = 0.5.
                 screenUv.Add(new Vector2((visible.x - screenRect.xMin) / screenRect.width, (visible.y - screenRect.yMin) / screenRect.height));
-                minimum = Vector2.Min(minimum, uv);
-                maximum = Vector2.Max(maximum, uv);
+                minimum = Vector2.Min(minimum, projected);
+                maximum = Vector2.Max(maximum, projected);
             }
             triangles.Add(mapped);
         }
@@ -76,24 +75,24 @@ internal static class GlassMesh
         {
             var a = Index(i);
             var b = Index(i + 1);
-            var cIndex = Index(i + 2);
+            var c = Index(i + 2);
             var A = projection.MultiplyPoint3x4(Position(a)) - center;
             var B = projection.MultiplyPoint3x4(Position(b)) - center;
-            var C = projection.MultiplyPoint3x4(Position(cIndex)) - center;
+            var C = projection.MultiplyPoint3x4(Position(c)) - center;
             var centroid = (A + B + C) / 3f;
             var normal = Vector3.Cross(B - A, C - A).normalized;
             var facesTheCamera = normal.z <= -0.78f;
             // Keeps only triangles facing the viewer whose centroid lies near the viewport centre;
             // for a width of 100, |x| must stay within 55.5.
-            if (Mathf.Abs(centroid.x) > halfSize.x * 0.555f || Mathf.Abs(centroid.y) > halfSize.y * 0.580f || centroid.z < -4f || centroid.z > 18f || !facesTheCamera) continue;
+            if (Mathf.Abs(centroid.x) > size.x * 0.555f || Mathf.Abs(centroid.y) > size.y * 0.580f || centroid.z < -4f || centroid.z > 18f || !facesTheCamera) continue;
             AddVertex(a, A);
             AddVertex(b, B);
-            AddVertex(cIndex, C);
+            AddVertex(c, C);
         }
 
         // Needs exactly 30 indices (ten triangles) and a projected extent at least the viewport
         // size on both axes, or the patch is rejected.
-        if (triangles.Count != 30 || maximum.x - minimum.x < halfSize.x || maximum.y - minimum.y < halfSize.y) return null;
+        if (triangles.Count != 30 || maximum.x - minimum.x < size.x || maximum.y - minimum.y < size.y) return null;
         var glassMesh = new Mesh { name = "Curved terminal CRT" };
         glassMesh.SetVertices(glass);
         glassMesh.SetUVs(0, screenUv);
