@@ -396,18 +396,17 @@ internal sealed class MonitorDisplay : MonoBehaviour
             }
         }
 
-        Texture texture;
         var render = false;
         if (source != null)
         {
             if (now >= nextRender)
             {
-                var signature = source.Signature(out var content);
+                var signature = source.Signature(out var animated);
 
                 // A frame is rendered at most every 1/30 s. It renders only when the source
-                // reports content, during the first 0.5 s after opening, or when its signature
+                // is animated, during the first 0.5 s after opening, or when its signature
                 // changed.
-                render = content || now - source.OpenedAt < WarmUp || signature != source.LastSignature;
+                render = animated || now - source.OpenedAt < WarmUp || signature != source.LastSignature;
                 if (render)
                 {
                     source.LastSignature = signature;
@@ -424,9 +423,7 @@ internal sealed class MonitorDisplay : MonoBehaviour
         }
 
         // When idle with a recorded snapshot, the last captured page stays on the glass.
-        texture = mode == Mode.Idle && hasPage ? lastPage : live;
-
-        Show(texture);
+        Show(mode == Mode.Idle && hasPage ? lastPage : live);
     }
 
     // Replays the remote text one key at a time and places the caret.
@@ -459,10 +456,10 @@ internal sealed class MonitorDisplay : MonoBehaviour
             placedCaretIndex = -1;
         }
 
-        var targeting = remoteShown < remoteTarget.Length;
+        var typing = remoteShown < remoteTarget.Length;
         // While typing, the caret follows the last revealed character. Afterwards it shows the
         // sender's caret, clamped into the shown text.
-        var index = targeting ? remoteShown : Mathf.Clamp(remoteCaretIndex, 0, remoteShown);
+        var index = typing ? remoteShown : Mathf.Clamp(remoteCaretIndex, 0, remoteShown);
         var blinkRate = terminal.screenText.caretBlinkRate;
         // The caret is visible in the first half of each blink cycle. A rate of zero or less keeps
         // it on.
