@@ -214,7 +214,8 @@ internal sealed class MonitorDisplay : MonoBehaviour
             }
 
             remoteShown = text.Length;
-            // The shown text may no longer lead into the new one, even at the same length, so it is set again.
+            // The shown text may no longer lead into the new one, even at the same length, so it is
+            // set again.
             remoteDisplayed = null;
         }
 
